@@ -1,0 +1,35 @@
+// Stand-in for the BepInEx mod loader's library, written for this project.
+using System;
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public string SourceName { get; private set; }
+
+        public void LogInfo(object data)
+        {
+            Write("Info   ", data);
+        }
+
+        public void LogWarning(object data)
+        {
+            Write("Warning", data);
+        }
+
+        public void LogError(object data)
+        {
+            Write("Error  ", data);
+        }
+
+        private void Write(string level, object data)
+        {
+            Console.Out.WriteLine("[" + level + ": " + SourceName + "] " + data);
+        }
+    }
+}
