@@ -1191,12 +1191,12 @@ namespace LongBo
         private static bool RecipeMissing(Made made)
         {
             // A recipe is incomplete when any definition material cannot be resolved, when it has
-            // no requirements although the definition lists some, or when an entry points at no
+            // fewer requirements than the definition lists, or when an entry points at no
             // item.
             foreach (Req req in made.Def.Reqs)
                 if ((object)FindPrefab(ResolveItem(req.Item)) == null) return true;
             Array reqs = Get(made.Recipe, "m_resources") as Array;
-            if (reqs == null || reqs.Length == 0) return made.Def.Reqs.Length != 0;
+            if (reqs == null || reqs.Length < made.Def.Reqs.Length) return made.Def.Reqs.Length != 0;
             foreach (object req in reqs)
                 if (Get(req, "m_resItem") == null) return true;
             return false;
