@@ -23,9 +23,13 @@ namespace LongBo.Example
             GameObject manager = new GameObject("BepInEx_Manager");
             StockWorld.LoadPlugin(manager);
             Console.WriteLine("Config: BepInEx/config/dev.longbo.polearms.cfg (edit it and run again)");
+            Console.WriteLine("Harmony: " + Patches());
+            StockWorld.LoadPlugin(new GameObject("Second_Manager"));
+            Console.WriteLine("After a second plug-in instance: " + Patches());
 
-            Title("Main menu (no world)");
-            ObjectDB menu = world.MakeObjectDB();
+            Title("Main menu (no world, FrozenFuel not loaded yet)");
+            ObjectDB menu = world.MakeObjectDB("FrozenFuel");
+            Console.WriteLine("Rime Bō's recipe in the menu: " + Materials(menu.m_recipes.First(r => r.name == "Recipe_BBL_BoRime")));
             Console.WriteLine("Staffs in ObjectDB: " + Staffs(menu.m_items).Count + ", by hash: " + Ids.Count(id => menu.GetItemPrefab(id) != null)
                 + ", recipes: " + menu.m_recipes.Count(r => r.name.StartsWith("Recipe_BBL_"))
                 + ", bound to a station: " + menu.m_recipes.Count(r => r.name.StartsWith("Recipe_BBL_") && r.m_craftingStation != null));
@@ -154,7 +158,7 @@ namespace LongBo.Example
                 + "), block " + shared.m_blockPower + ", knockback " + shared.m_attackForce + ", weight " + shared.m_weight
                 + ", max quality " + shared.m_maxQuality + ", stamina " + shared.m_attack.m_attackStamina);
             Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_" + staff.name);
-            Console.WriteLine("  recipe: " + string.Join(", ", recipe.m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount + (r.m_amountPerLevel > 0 ? " (+" + r.m_amountPerLevel + ")" : "")))
+            Console.WriteLine("  recipe: " + Materials(recipe)
                 + " at " + (recipe.m_craftingStation == null ? "no station" : recipe.m_craftingStation.name) + " level " + recipe.m_minStationLevel
                 + ", repaired at " + (recipe.m_repairStation == null ? "no station" : recipe.m_repairStation.name));
             Attack s = shared.m_secondaryAttack;
@@ -164,6 +168,17 @@ namespace LongBo.Example
             Console.WriteLine("  attack status: " + (shared.m_attackStatusEffect == null ? "none" : shared.m_attackStatusEffect.name + " (" + shared.m_attackStatusEffect.m_ttl + " s)"));
             Sprite icon = shared.m_icons.Length == 0 ? null : shared.m_icons[0];
             Console.WriteLine("  icon: " + (icon == null ? "none" : icon.name + " " + icon.texture.width + "x" + icon.texture.height) + "; look: " + Look(staff));
+        }
+
+        private static string Materials(Recipe recipe)
+        {
+            return string.Join(", ", recipe.m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount + (r.m_amountPerLevel > 0 ? " (+" + r.m_amountPerLevel + ")" : "")));
+        }
+
+        private static string Patches()
+        {
+            IEnumerable<HarmonyLib.Patches> patched = HarmonyLib.Harmony.GetAllPatchedMethods().Select(HarmonyLib.Harmony.GetPatchInfo);
+            return patched.Count() + " game methods patched, " + patched.Sum(p => p.Prefixes.Count + p.Postfixes.Count + p.Finalizers.Count) + " patches";
         }
 
         private static string Effect(GameObject fx)

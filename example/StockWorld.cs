@@ -3,6 +3,7 @@
 // databases, the network object and the characters are live objects in the scene.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
@@ -163,13 +164,13 @@ namespace LongBo.Example
 
         // ---------- the live world ----------
 
-        /// <summary>The item database, filled before it wakes, as the game's prefab is.</summary>
-        public ObjectDB MakeObjectDB()
+        /// <summary>The item database, filled before it wakes, as the game's prefab is; the items named in notLoaded are left out.</summary>
+        public ObjectDB MakeObjectDB(params string[] notLoaded)
         {
             GameObject go = Live("_ObjectDB");
             go.SetActive(false);
             ObjectDB db = go.AddComponent<ObjectDB>();
-            db.m_items.AddRange(Items);
+            db.m_items.AddRange(Items.Where(i => !notLoaded.Contains(i.name)));
             db.m_recipes.AddRange(Recipes);
             db.m_StatusEffects.AddRange(Statuses);
             go.SetActive(true);
