@@ -47,7 +47,10 @@ namespace LongBo.Tests
         [Fact]
         public void World_PublishesItemsRecipesStationsSpawnTableAndStatuses()
         {
-            World.EnterWorld("Midgard");
+            // The network object wakes last here, so its own pass does the publishing.
+            World.MakeObjectDB();
+            World.MakeZNetScene();
+            World.MakeZNet("Midgard");
             foreach (string id in Ids)
             {
                 GameObject staff = Staff(id);
