@@ -17,11 +17,6 @@ namespace BepInEx.Configuration
 
     public class ConfigEntry<T> : ConfigEntryBase
     {
-        public T DefaultValue
-        {
-            get { return (T)BoxedDefault; }
-        }
-
         public T Value
         {
             get { return (T)BoxedValue; }

@@ -238,10 +238,8 @@ namespace UnityEngine
 
     public class Coroutine { }
 
-    public class YieldInstruction { }
-
     /// <summary>Passes at once.</summary>
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         public WaitForSeconds(float seconds) { }
     }

@@ -108,14 +108,6 @@ namespace UnityEngine
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
-        {
-            Vector3 a = axis.normalized;
-            double half = degrees * Math.PI / 360.0;
-            float s = (float)Math.Sin(half);
-            return new Quaternion(a.x * s, a.y * s, a.z * s, (float)Math.Cos(half));
-        }
-
         /// <summary>The shortest turn that carries from onto to.</summary>
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
@@ -174,7 +166,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Clamp01(float v) { return v < 0f ? 0f : v > 1f ? 1f : v; }
-        public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
         public static float Min(float a, float b) { return a < b ? a : b; }
         public static float Max(float a, float b) { return a > b ? a : b; }
         public static float Abs(float v) { return Math.Abs(v); }

@@ -126,23 +126,14 @@ namespace UnityEngine
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
 
         public void SetTexture(string property, Texture value) { values[property] = value; }
-        public Texture GetTexture(string property) { return Read<Texture>(property); }
+        public Texture GetTexture(string property) { object v; return values.TryGetValue(property, out v) ? v as Texture : null; }
         public void SetFloat(string property, float value) { values[property] = value; }
-        public float GetFloat(string property) { return Read<float>(property); }
         public void SetColor(string property, Color value) { values[property] = value; }
         public Color GetColor(string property) { return values.ContainsKey(property) ? (Color)values[property] : Color.white; }
         public void SetTextureScale(string property, Vector2 value) { values[property + "_ST.scale"] = value; }
-        public Vector2 GetTextureScale(string property) { return values.ContainsKey(property + "_ST.scale") ? (Vector2)values[property + "_ST.scale"] : Vector2.one; }
         public void SetTextureOffset(string property, Vector2 value) { values[property + "_ST.offset"] = value; }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
-
-        private T Read<T>(string property)
-        {
-            object v;
-            return values.TryGetValue(property, out v) && v is T t ? t : default(T);
-        }
     }
 
     public class Texture : Object
@@ -157,13 +148,11 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private Color[] pixels;
-        public readonly TextureFormat format;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.format = format;
             Resize(width, height);
         }
 
@@ -180,21 +169,16 @@ namespace UnityEngine
             pixels = (Color[])colors.Clone();
         }
 
-        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
-
         public void Apply() { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { texture = texture };
         }
     }
 
