@@ -6,13 +6,13 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
+using static LongBo.Example.StockWorld;
 
 namespace LongBo.Example
 {
     public static class Program
     {
-        private static readonly string[] Ids =
-            { "BBL_BoWood", "BBL_BoBronze", "BBL_BoIron", "BBL_BoSilver", "BBL_BoBlackmetal", "BBL_BoStorm", "BBL_BoInfernal", "BBL_BoRime" };
+        private static readonly string[] Ids = StockWorld.StaffIds;
 
         public static void Main()
         {
@@ -58,7 +58,7 @@ namespace LongBo.Example
             Console.WriteLine("The player knows " + string.Join(", ", player.m_knownStations) + " and " + player.m_knownMaterial.Count + " materials");
 
             Title("An Infernal hit");
-            Character greydwarf = Enemy(world, "Greydwarf", new Vector3(0f, 0f, 3f));
+            Character greydwarf = world.Enemy("Greydwarf", new Vector3(0f, 0f, 3f));
             if (Staff("BBL_BoInfernal") == null) Console.WriteLine("Infernal Bō is disabled in the config.");
             else
             {
@@ -69,10 +69,10 @@ namespace LongBo.Example
             }
 
             Title("Storm and Rime slams");
-            Character wolf = Enemy(world, "Wolf (tamed)", new Vector3(1f, 0f, 2.5f));
+            Character wolf = world.Enemy("Wolf (tamed)", new Vector3(1f, 0f, 2.5f));
             wolf.m_tamed = true;
-            Character skeleton = Enemy(world, "Skeleton (dead)", new Vector3(-1f, 0f, 2.5f));
-            Character troll = Enemy(world, "Troll (outside the ring)", new Vector3(0f, 0f, 9f));
+            Character skeleton = world.Enemy("Skeleton (dead)", new Vector3(-1f, 0f, 2.5f));
+            Character troll = world.Enemy("Troll (outside the ring)", new Vector3(0f, 0f, 9f));
             Player ally = world.Spawn<Player>("Ally (a player)", new Vector3(0.5f, 0f, 1.5f), Character.Faction.Players);
             Character[] all = { greydwarf, wolf, skeleton, troll, ally };
             foreach (string id in new[] { "BBL_BoStorm", "BBL_BoRime" })
@@ -124,23 +124,6 @@ namespace LongBo.Example
         {
             Console.WriteLine();
             Console.WriteLine("== " + text);
-        }
-
-        private static List<GameObject> Staffs(List<GameObject> list)
-        {
-            return list.Where(go => go.name.StartsWith("BBL_Bo")).ToList();
-        }
-
-        private static GameObject Staff(string id)
-        {
-            return ObjectDB.instance.GetItemPrefab(id);
-        }
-
-        private static Character Enemy(StockWorld world, string name, Vector3 at)
-        {
-            Character c = world.Spawn<Character>(name, at, Character.Faction.ForestMonsters);
-            c.m_health = 1000f;
-            return c;
         }
 
         private static void PrintStaff(GameObject staff)

@@ -12,6 +12,10 @@ namespace LongBo.Example
 {
     public class StockWorld
     {
+        /// <summary>The staffs' ids, in the plug-in's order.</summary>
+        public static readonly string[] StaffIds =
+            { "BBL_BoWood", "BBL_BoBronze", "BBL_BoIron", "BBL_BoSilver", "BBL_BoBlackmetal", "BBL_BoStorm", "BBL_BoInfernal", "BBL_BoRime" };
+
         /// <summary>Every recipe material of the staffs; Flametal stands where FlametalNew is not there.</summary>
         public static readonly string[] Materials =
         {
@@ -215,6 +219,25 @@ namespace LongBo.Example
             }
             if (ObjectDB.instance != null) UnityEngine.Object.Destroy(ObjectDB.instance.gameObject);
             if (ZNetScene.instance != null) UnityEngine.Object.Destroy(ZNetScene.instance.gameObject);
+        }
+
+        /// <summary>A staff's prefab, found by its id in the live item database.</summary>
+        public static GameObject Staff(string id)
+        {
+            return ObjectDB.instance.GetItemPrefab(id);
+        }
+
+        public static List<GameObject> Staffs(IEnumerable<GameObject> list)
+        {
+            return list.Where(go => go.name.StartsWith("BBL_Bo")).ToList();
+        }
+
+        /// <summary>A sturdy enemy of the player.</summary>
+        public Character Enemy(string name, Vector3 at)
+        {
+            Character c = Spawn<Character>(name, at, Character.Faction.ForestMonsters);
+            c.m_health = 1000f;
+            return c;
         }
 
         public T Spawn<T>(string name, Vector3 at, Character.Faction faction) where T : Character

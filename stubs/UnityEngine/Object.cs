@@ -112,7 +112,7 @@ namespace UnityEngine
                 return copy;
             }
             GameObject root = Shell(go, map);
-            foreach (KeyValuePair<object, object> pair in new List<KeyValuePair<object, object>>(map))
+            foreach (KeyValuePair<object, object> pair in map)
                 if (pair.Key is Component) CopyFields(pair.Key, pair.Value, map);
             root.m_Name = go.m_Name + "(Clone)";
             if ((object)parent != null) root.transform.Attach(parent);

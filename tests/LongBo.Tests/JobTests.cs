@@ -3,6 +3,7 @@ using System.Linq;
 using HarmonyLib;
 using LongBo.Example;
 using UnityEngine;
+using static LongBo.Example.StockWorld;
 using Xunit;
 
 namespace LongBo.Tests

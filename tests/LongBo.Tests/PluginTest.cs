@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using LongBo.Example;
 using UnityEngine;
+using static LongBo.Example.StockWorld;
 using Xunit;
 
 // The plug-in keeps its state for the whole process, as it does in the game: one test at a time.
@@ -18,8 +19,7 @@ namespace LongBo.Tests
     public abstract class PluginTest : IDisposable
     {
         protected const string ConfigPath = "BepInEx/config/dev.longbo.polearms.cfg";
-        protected static readonly string[] Ids =
-            { "BBL_BoWood", "BBL_BoBronze", "BBL_BoIron", "BBL_BoSilver", "BBL_BoBlackmetal", "BBL_BoStorm", "BBL_BoInfernal", "BBL_BoRime" };
+        protected static readonly string[] Ids = StockWorld.StaffIds;
 
         protected readonly StockWorld World = new StockWorld();
         protected readonly StringWriter Log = new StringWriter();
@@ -46,11 +46,6 @@ namespace LongBo.Tests
                     UnityEngine.Object.Destroy(go);
         }
 
-        protected static GameObject Staff(string id)
-        {
-            return ObjectDB.instance.GetItemPrefab(id);
-        }
-
         protected static ItemDrop.ItemData.SharedData Shared(string id)
         {
             return Staff(id).GetComponent<ItemDrop>().m_itemData.m_shared;
@@ -61,16 +56,9 @@ namespace LongBo.Tests
             return ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_" + id);
         }
 
-        protected static List<GameObject> Staffs(IEnumerable<GameObject> list)
-        {
-            return list.Where(go => go.name.StartsWith("BBL_Bo")).ToList();
-        }
-
         protected Character Enemy(string name, Vector3 at)
         {
-            Character c = World.Spawn<Character>(name, at, Character.Faction.ForestMonsters);
-            c.m_health = 1000f;
-            return c;
+            return World.Enemy(name, at);
         }
 
         public void Dispose()

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using LongBo.Example;
 using UnityEngine;
+using static LongBo.Example.StockWorld;
 using Xunit;
 
 namespace LongBo.Tests
