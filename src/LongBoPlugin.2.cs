@@ -1649,7 +1649,8 @@ namespace LongBo
             if (texType == null || formatType == null || colorType == null) return null;
             ConstructorInfo texCtor = texType.GetConstructor(new Type[] { typeof(int), typeof(int), formatType, typeof(bool) });
             if (texCtor == null) return null;
-            object tex = texCtor.Invoke(new object[] { 128, 128, Enum.Parse(formatType, "RGBA32"), false });
+            // RGBAHalf keeps the values above 1 that brightening scratches leave; RGBA32 cut them to white.
+            object tex = texCtor.Invoke(new object[] { 128, 128, Enum.Parse(formatType, "RGBAHalf"), false });
             if (tex == null) return null;
             var nameProp = texType.GetProperty("name");
             if (nameProp != null) nameProp.SetValue(tex, "wear_" + key, null);

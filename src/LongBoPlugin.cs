@@ -2307,7 +2307,9 @@ namespace LongBo
             if (WearCache.TryGetValue(key, out cached)) return cached;
 
             const int size = 128;
-            Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, false);
+            // Half floats keep the values above 1 that brightening marks leave; an 8-bit format
+            // would cut them back to white.
+            Texture2D texture = new Texture2D(size, size, TextureFormat.RGBAHalf, false);
             texture.name = "wear_" + key;
             // Works in a float buffer starting at 1, so overlapping marks multiply together;
             // ClampWear bounds each result.

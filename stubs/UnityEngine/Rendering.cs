@@ -148,11 +148,13 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private Color[] pixels;
+        private readonly TextureFormat format;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
+            this.format = format;
             Resize(width, height);
         }
 
@@ -167,7 +169,13 @@ namespace UnityEngine
         {
             if (colors.Length != pixels.Length) throw new ArgumentException("The pixel count does not match the texture's size.");
             pixels = (Color[])colors.Clone();
+            // The 8-bit formats hold each channel between 0 and 1; the half-float format keeps it as given.
+            if (format == TextureFormat.RGBAHalf) return;
+            for (int i = 0; i < pixels.Length; i++)
+                pixels[i] = new Color(Mathf.Clamp01(pixels[i].r), Mathf.Clamp01(pixels[i].g), Mathf.Clamp01(pixels[i].b), Mathf.Clamp01(pixels[i].a));
         }
+
+        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
 
         public void Apply() { }
     }
@@ -255,7 +263,7 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17 }
 }
 
 namespace UnityEngine.Rendering

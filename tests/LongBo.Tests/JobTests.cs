@@ -149,6 +149,9 @@ namespace LongBo.Tests
             Assert.All(shown, r => Assert.Equal("LongBo_Plain", r.transform.parent.name));
             Assert.Equal(new Color(0.55f, 0.46f, 0.36f, 1f), shown[0].sharedMaterial.color);
             Assert.Equal(128, shown[2].sharedMaterial.GetTexture("_MainTex").width);
+            // Blackmetal's scratches brighten its caps, so the wear map keeps values above white.
+            Renderer cap = Staff("BBL_BoBlackmetal").GetComponentsInChildren<Renderer>(true).First(r => r.name == "cap_tip");
+            Assert.Contains(((Texture2D)cap.sharedMaterial.GetTexture("_MainTex")).GetPixels(), p => p.r > 1f);
         }
 
         [Fact]
