@@ -1090,9 +1090,11 @@ namespace LongBo
                 bool preferred;
                 GameObject station = PickStation(made.Def, out preferred);
                 // The tier's MinLevel is used only on its preferred station. On a fallback bench
-                // the default is level 1, since that bench may not reach higher levels.
-                int level = preferred ? made.Def.MinLevel : 1;
+                // the default is level 1, since that bench may not reach higher levels. The entry
+                // stores MinLevel, so a run without the preferred station never saves 1 for later runs.
+                int level = made.Def.MinLevel;
                 level = Cfg.Bind(made.Def.Id, "Station level", level, preferred ? "Minimum station level. Defaults to the Shogun table's level for this tier." : "Shogun table was missing, so this crafts at station level 1 on the fallback bench.").Value;
+                if (!preferred && level == made.Def.MinLevel) level = 1;
                 if ((object)station == null)
                 {
                     Log.LogWarning(made.Def.Name + " has no crafting station. It will craft from the inventory.");

@@ -1548,10 +1548,10 @@ namespace LongBo
 
         private static void BindStations()
         {
-            // Each staff gets the first existing station from its list. The level defaults to
-            // MinLevel only when the first choice was found and to 1 otherwise, is then read from
-            // config and raised to at least 1. Example: Iron Bō at Forgeshogun_stone gets 3; with
-            // only forge it gets 1.
+            // Each staff gets the first existing station from its list. The level is read from
+            // config, whose default is MinLevel, so a run without the first choice never stores 1;
+            // a fallback station left at that default gets 1, and the level is raised to at least
+            // 1. Example: Iron Bō at Forgeshogun_stone gets 3; with only forge it gets 1.
             if (MadeItems.Count == 0) return;
             if (!StationsReady())
             {
@@ -1562,10 +1562,11 @@ namespace LongBo
             {
                 bool preferred;
                 GameObject stationGo = PickStation(made.Def, out preferred);
-                int level = preferred ? made.Def.MinLevel : 1;
+                int level = made.Def.MinLevel;
                 level = Cfg.Bind(made.Def.Id, "Station level", level, preferred
                     ? "Minimum station level. Defaults to the Shogun table's level for this tier."
                     : "Shogun table was missing, so this crafts at station level 1 on the fallback bench.").Value;
+                if (!preferred && level == made.Def.MinLevel) level = 1;
                 // With no station found the recipe keeps whatever station it had and is set to
                 // level 1.
                 if ((object)stationGo == null)

@@ -100,6 +100,7 @@ namespace LongBo.Tests
             Assert.Equal(("Forgeshogun_black", 1), (RecipeOf("BBL_BoRime").m_craftingStation.name, RecipeOf("BBL_BoRime").m_minStationLevel));
 
             Restart("[BBL_BoIron]\nStation prefabs = nothing, forge\nStation level = 5\n");
+            GameObject[] forges = World.Prefabs.Where(p => p.name.StartsWith("Forgeshogun")).ToArray();
             World.Prefabs.RemoveAll(p => p.name.StartsWith("Forgeshogun"));
             World.Recipes.Clear();
             World.EnterWorld("Midgard");
@@ -107,6 +108,12 @@ namespace LongBo.Tests
             Assert.Equal(("forge", 1), (RecipeOf("BBL_BoBronze").m_craftingStation.name, RecipeOf("BBL_BoBronze").m_minStationLevel));
             Assert.Equal(("forge", 5), (RecipeOf("BBL_BoIron").m_craftingStation.name, RecipeOf("BBL_BoIron").m_minStationLevel));
             Assert.Equal(("blackforge", 1), (RecipeOf("BBL_BoRime").m_craftingStation.name, RecipeOf("BBL_BoRime").m_minStationLevel));
+
+            // The next run keeps that config file; with the Shogun tables back each tier's level returns.
+            Restart(File.ReadAllText(ConfigPath));
+            World.Prefabs.AddRange(forges);
+            World.EnterWorld("Midgard");
+            Assert.Equal(("Forgeshogun_stone", 2), (RecipeOf("BBL_BoBronze").m_craftingStation.name, RecipeOf("BBL_BoBronze").m_minStationLevel));
         }
 
         [Fact]
