@@ -691,7 +691,7 @@ namespace LongBo
 
         /// <summary>
         /// A recipe counts as incomplete if any listed material prefab cannot be found yet, if its
-        /// requirement array is empty while the definition has materials, or if any entry has no
+        /// requirement array is shorter than the definition's materials, or if any entry has no
         /// item.
         /// </summary>
         static bool RecipeMissing(Made made)
@@ -699,7 +699,7 @@ namespace LongBo
             foreach (Req req in made.Def.Reqs)
                 if (FindPrefab(ResolveItem(req.Item)) == null) return true;
             Array reqs = Get(made.Recipe, "m_resources") as Array;
-            if (reqs == null || reqs.Length == 0) return made.Def.Reqs.Length > 0;
+            if (reqs == null || reqs.Length < made.Def.Reqs.Length) return made.Def.Reqs.Length > 0;
             foreach (object r in reqs) if (Get(r, "m_resItem") == null) return true;
             return false;
         }
@@ -1333,8 +1333,7 @@ namespace LongBo
                 }
                 return;
             }
-            Set(Get(shared, "m_attack"), "m_attackStatusEffect", effect);
-            Set(Get(shared, "m_secondaryAttack"), "m_attackStatusEffect", effect);
+            Set(shared, "m_attackStatusEffect", effect);
         }
 
         /// <summary>
