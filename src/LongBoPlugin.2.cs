@@ -445,7 +445,8 @@ namespace LongBo
         {
             Type player = AccessTools.TypeByName("Player");
             object local = player == null ? null : AccessTools.Field(player, "m_localPlayer")?.GetValue(null);
-            if (local == null) return;
+            // Without a local player the station is no longer counted as adopted, so using it later teaches.
+            if (local == null) { ClaimedStationRef = null; return; }
             Remember(Get(local, "m_knownStations"), Convert.ToString(Get(station, "m_name")));
             foreach (Made made in MadeItems)
             {
@@ -550,15 +551,17 @@ namespace LongBo
             // matching half of the work must be redone even if it finished before.
             if (db != BoundDb) ItemsReady = false;
             if (scene != BoundScene) WorldReady = false;
-            // Both halves already bound to these same instances, so this pass has nothing to do.
-            // This is why Publish can safely be called from several hooks.
-            if (ItemsReady && WorldReady) return;
+            // Both halves already bound to these same instances, so this pass only completes
+            // recipes whose materials loaded since. This is why Publish can safely be called from
+            // several hooks.
+            if (ItemsReady && WorldReady) { FillRecipes(); return; }
             if (!ItemsReady)
             {
                 // Before LatePass is set by the ZNetScene/ZNet Awake postfix, nothing is built
                 // until vanilla materials exist. Once LatePass is set, items are built even
-                // without them, and may fall back to another staff model.
-                if (!VanillaReady() && !LatePass) return;
+                // without them, and may fall back to another staff model. Nothing is built
+                // before the item database wakes.
+                if (db == null || (!VanillaReady() && !LatePass)) return;
                 EnsureItems(final: true);
                 // Items can exist now, but recipes need vanilla material prefabs, so recipe
                 // filling and the "ready" flag wait for a later pass.

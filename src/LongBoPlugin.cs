@@ -948,10 +948,11 @@ namespace LongBo
         {
             // Works through reflection on the local player: the station's m_name goes into
             // m_knownStations and each resolved staff material's m_name into m_knownMaterial.
-            // Without a local player nothing is taught.
+            // Without a local player nothing is taught, and the station is no longer counted as
+            // adopted, so using it later teaches.
             Type player = AccessTools.TypeByName("Player");
             object local = player == null ? null : AccessTools.Field(player, "m_localPlayer")?.GetValue(null);
-            if (local == null) return;
+            if (local == null) { ClaimedStationRef = null; return; }
             Remember(Get(local, "m_knownStations"), Convert.ToString(Get(station, "m_name")));
             foreach (Made made in MadeItems)
             {
@@ -1057,18 +1058,19 @@ namespace LongBo
         {
             // Runs only in a world. The ObjectDB and ZNetScene in use are compared with those last
             // filled; a new instance clears the matching ready flag, while repeated calls on the
-            // same instances return early.
+            // same instances only complete recipes whose materials loaded since.
             if (!Playing()) return;
             object db = Db();
             object scene = ZNet();
             if (db != BoundDb) ItemsReady = false;
             if (scene != BoundScene) WorldReady = false;
-            if (ItemsReady && WorldReady) return;
+            if (ItemsReady && WorldReady) { FillRecipes(); return; }
             if (!ItemsReady)
             {
-                // VanillaReady is tested again after EnsureItems; FillRecipes then completes
-                // recipes whose materials were not loaded when the staffs were first built.
-                if (!VanillaReady()) return;
+                // Nothing is built before the item database wakes. VanillaReady is tested again
+                // after EnsureItems; FillRecipes then completes recipes whose materials were not
+                // loaded when the staffs were first built.
+                if (db == null || !VanillaReady()) return;
                 EnsureItems(true);
                 if (!VanillaReady()) return;
                 FillRecipes();

@@ -65,6 +65,14 @@ namespace LongBo.Tests
             Assert.Equal("BBL_SE_InfernalBurn", Shared("BBL_BoInfernal").m_attackStatusEffect.name);
             Assert.Equal("BBL_SE_RimeChill", Shared("BBL_BoRime").m_attackStatusEffect.name);
             Assert.Contains("Registered 8 staffs.", Log.ToString());
+
+            // In the next world the item database wakes last; the spawn table and stations still get the staffs.
+            World.LeaveWorld();
+            World.MakeZNet("Midgard");
+            World.MakeZNetScene();
+            World.MakeObjectDB();
+            Assert.Contains(Staff("BBL_BoIron"), ZNetScene.instance.m_prefabs);
+            Assert.NotNull(RecipeOf("BBL_BoIron").m_craftingStation);
         }
 
         [Fact]
@@ -89,6 +97,15 @@ namespace LongBo.Tests
             Assert.Equal(new[] { "Blackwood x8+0", "Flametal x16+8", "CharredBone x4+0" },
                 RecipeOf("BBL_BoInfernal").m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount + "+" + r.m_amountPerLevel));
             Assert.Same(Staff("BBL_BoInfernal").GetComponent<ItemDrop>(), RecipeOf("BBL_BoInfernal").m_item);
+
+            // A material added to a world's item database after it woke completes the recipe on the next pass.
+            World.LeaveWorld();
+            World.MakeZNet("Midgard");
+            World.MakeObjectDB("FrozenFuel");
+            World.MakeZNetScene();
+            ObjectDB.instance.m_items.Add(World.Find("FrozenFuel"));
+            ObjectDB.instance.UpdateRegisters();
+            Assert.Equal(3, RecipeOf("BBL_BoRime").m_resources.Length);
         }
 
         [Fact]
@@ -132,6 +149,13 @@ namespace LongBo.Tests
             gui.UpdateCraftingPanel();
             Assert.Equal(Ids.Take(5).Select(id => "Recipe_" + id), gui.m_availableRecipes.Select(r => r.name).Where(n => n.StartsWith("Recipe_BBL_")));
             UnityEngine.Object.Destroy(gui.gameObject);
+
+            // A forge that starts before the player spawns, as at a base while the world loads, teaches once it is used.
+            Player.m_localPlayer = null;
+            CraftingStation early = World.Place(World.Find("Forgeshogun_stone"), Vector3.zero).GetComponent<CraftingStation>();
+            Player next = World.SpawnLocalPlayer();
+            next.SetCraftingStation(early);
+            Assert.Contains("$piece_forgeshogun_stone", next.m_knownStations);
         }
 
         [Fact]
