@@ -162,7 +162,7 @@ namespace LongBo
                 RemoveNamed(items, made.Def.Id);
                 RemoveNamed(recipes, "Recipe_" + made.Def.Id);
             }
-            object zn = ZNet();
+            object zn = ZNetScene();
             IList prefabs = zn == null ? null : Get(zn, "m_prefabs") as IList;
             IDictionary named = zn == null ? null : Get(zn, "m_namedPrefabs") as IDictionary;
             foreach (Made made in MadeItems)
@@ -316,14 +316,14 @@ namespace LongBo
             Type station = AccessTools.TypeByName("CraftingStation");
             MethodInfo stationStart = station == null ? null : station.GetMethod("Start", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             if (stationStart != null)
-                harmony.Patch(stationStart, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterCraftingStationAwake")) { priority = 0 });
+                harmony.Patch(stationStart, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterCraftingStationStart")) { priority = 0 });
         }
 
         /// <summary>
         /// Inactive stations (prefab templates and hidden pieces) are skipped. Only placed, active
         /// forges are adopted.
         /// </summary>
-        public static void AfterCraftingStationAwake(Component __instance)
+        public static void AfterCraftingStationStart(Component __instance)
         {
             try
             {
@@ -546,7 +546,7 @@ namespace LongBo
         {
             if (!Playing()) return;
             object db = Db();
-            object scene = ZNet();
+            object scene = ZNetScene();
             // A new ObjectDB or ZNetScene instance means a new world or menu scene, so the
             // matching half of the work must be redone even if it finished before.
             if (db != BoundDb) ItemsReady = false;
@@ -767,14 +767,14 @@ namespace LongBo
             List<GameObject> seen = new List<GameObject>();
             object db = Db();
             if (db != null) Add(Get(db, "m_items") as IList, ref seen);
-            object zn = ZNet();
+            object zn = ZNetScene();
             if (zn != null) Add(Get(zn, "m_prefabs") as IList, ref seen);
             return seen;
         }
 
         static void NoteMissingBo()
         {
-            object zn = ZNet();
+            object zn = ZNetScene();
             IList prefabs = zn == null ? null : Get(zn, "m_prefabs") as IList;
             if (prefabs == null) return;
             int n = 0;
@@ -820,7 +820,7 @@ namespace LongBo
             object db = Db();
             IList items = db == null ? null : Get(db, "m_items") as IList;
             IList recipes = db == null ? null : Get(db, "m_recipes") as IList;
-            object zn = ZNet();
+            object zn = ZNetScene();
             IList prefabs = zn == null ? null : Get(zn, "m_prefabs") as IList;
             IDictionary named = zn == null ? null : Get(zn, "m_namedPrefabs") as IDictionary;
             foreach (Made made in MadeItems)
@@ -1190,7 +1190,7 @@ namespace LongBo
 
         static void RegisterWorldPrefabs()
         {
-            object zn = ZNet();
+            object zn = ZNetScene();
             if (zn == null) return;
             IList prefabs = Get(zn, "m_prefabs") as IList;
             IDictionary named = Get(zn, "m_namedPrefabs") as IDictionary;
@@ -1945,7 +1945,7 @@ namespace LongBo
         }
 
         /// <summary>
-        /// Throws if ObjectDB is missing, unlike ZNet(), which returns null.
+        /// Throws if ObjectDB is missing, unlike ZNetScene(), which returns null.
         /// </summary>
         static object Db()
         {
@@ -1953,7 +1953,7 @@ namespace LongBo
             return AccessTools.Property(t, "instance").GetValue(null, null);
         }
 
-        static object ZNet()
+        static object ZNetScene()
         {
             Type t = AccessTools.TypeByName("ZNetScene");
             PropertyInfo p = t == null ? null : AccessTools.Property(t, "instance");
@@ -1982,7 +1982,7 @@ namespace LongBo
                 GameObject drop = FindInList(byDrop, name);
                 if ((object)drop != null) return drop;
             }
-            object zn = ZNet();
+            object zn = ZNetScene();
             if (zn != null)
             {
                 IDictionary named = Get(zn, "m_namedPrefabs") as IDictionary;

@@ -42,12 +42,12 @@ namespace LongBo
         private static readonly string[] BaseNames = { "AtgeirBronze", "AtgeirIron", "AtgeirBlackmetal" };
 
         // The bronze atgeir's shaft ends on its mesh's Z axis.
-        private const float AtgierButtZ = 1.774f;
+        private const float AtgeirButtZ = 1.774f;
         /// <summary>
         /// With the bronze mesh the butt is at Z 1.774 and the top at Z -2 in the blade renderer's
         /// own space, a shaft 3.774 long before it is carried into the hand group's space.
         /// </summary>
-        private const float AtgierTopZ = -2f;
+        private const float AtgeirTopZ = -2f;
 
         // The share of a mesh's length taken as the shaft on other atgeirs.
         private const float ShaftShare = 0.8750f;
@@ -288,10 +288,10 @@ namespace LongBo
             {
                 GameObject go = FindPrefab(name);
                 // The object casts compare plain references and bypass Unity's overloaded null
-                // test. When the ItemDrop type cannot be resolved, Ti_ItemDrop returns Transform,
-                // which every GameObject has, so the component test then passes for any found
-                // prefab.
-                if ((object)go != null && (object)go.GetComponent(Ti_ItemDrop()) != null) { used = name; return go; }
+                // test. When the ItemDrop type cannot be resolved, ItemDropTypeOrTransform returns
+                // Transform, which every GameObject has, so the component test then passes for any
+                // found prefab.
+                if ((object)go != null && (object)go.GetComponent(ItemDropTypeOrTransform()) != null) { used = name; return go; }
             }
             used = null;
             return null;
@@ -301,7 +301,7 @@ namespace LongBo
         /// Resolves ItemDrop by name and caches it; until the type resolves, every call tries again
         /// and falls back to Transform.
         /// </summary>
-        private static Type Ti_ItemDrop()
+        private static Type ItemDropTypeOrTransform()
         {
             if (ItemDropType == null) ItemDropType = AccessTools.TypeByName("ItemDrop");
             return ItemDropType ?? typeof(Transform);
@@ -348,17 +348,17 @@ namespace LongBo
             // The bronze mesh is recognised by a name starting with atgier and half-extents within
             // 0.05 of 2.157 on Z and within 0.01 of 0.0548 on X; only then are the fixed Z ends
             // used.
-            bool atgir = mesh.name != null
+            bool bronze = mesh.name != null
                 && mesh.name.StartsWith("atgier", System.StringComparison.OrdinalIgnoreCase)
                 && Math.Abs(lb.extents.z - 2.157f) < 0.05f
                 && Math.Abs(lb.extents.x - 0.0548f) < 0.01f;
 
             Vector3 buttL, topL;
             int axis;
-            if (atgir)
+            if (bronze)
             {
-                buttL = new Vector3(0f, 0f, AtgierButtZ);
-                topL = new Vector3(0f, 0f, AtgierTopZ);
+                buttL = new Vector3(0f, 0f, AtgeirButtZ);
+                topL = new Vector3(0f, 0f, AtgeirTopZ);
             }
             else
             {
@@ -369,16 +369,16 @@ namespace LongBo
                 // The group origin, seen from the renderer's space, stands for the hand; whichever
                 // end of the long axis is nearer to it is taken as the butt, ties going to the low
                 // end.
-                Vector3 tip = gt.InverseTransformPoint(group.position);
+                Vector3 hand = gt.InverseTransformPoint(group.position);
                 float lo = lb.min[axis], hi = lb.max[axis];
-                bool butLow = Math.Abs(tip[axis] - lo) <= Math.Abs(hi - tip[axis]);
+                bool buttLow = Math.Abs(hand[axis] - lo) <= Math.Abs(hi - hand[axis]);
                 buttL = lb.center;
                 // Worked case: bounds running 0 to 4 on the long axis with the hand nearer 0 put
                 // the butt at 0 and the top at 0 + 4 × 0.875 = 3.5, so the last eighth of the mesh
                 // past the top is left out of the shaft.
-                buttL[axis] = butLow ? lo : hi;
+                buttL[axis] = buttLow ? lo : hi;
                 topL = buttL;
-                topL[axis] = buttL[axis] + (butLow ? 1f : -1f) * (hi - lo) * ShaftShare;
+                topL[axis] = buttL[axis] + (buttLow ? 1f : -1f) * (hi - lo) * ShaftShare;
             }
 
             ShaftFit fit = new ShaftFit
@@ -386,7 +386,7 @@ namespace LongBo
                 Group = group, Blade = blade,
                 Butt = group.InverseTransformPoint(gt.TransformPoint(buttL)),
                 Top = group.InverseTransformPoint(gt.TransformPoint(topL)),
-                Known = atgir
+                Known = bronze
             };
             // A shaft shorter than 0.8 or longer than 6 in group space is refused, and MakeOne
             // then keeps the atgeir's look. The bronze case measures 3.774 only when the renderer
@@ -528,10 +528,10 @@ namespace LongBo
             Sprite own = LoadIcon(def.Id);
             if (own != null && f.FieldType == typeof(Sprite[])) { f.SetValue(shared, new[] { own }); return; }
             Log.LogWarning(def.Name + " uses the atgeir's icon.");
-            Component srcId = source.GetComponent(Ti_ItemDrop());
+            Component srcDrop = source.GetComponent(ItemDropTypeOrTransform());
             // The fallback icons are read from the source atgeir's own item data, reached through
             // its ItemDrop.
-            object atgeirShared = Get(Get(srcId, "m_itemData"), "m_shared");
+            object atgeirShared = Get(Get(srcDrop, "m_itemData"), "m_shared");
             object atgeirIcons = Get(atgeirShared, "m_icons");
             if (atgeirIcons != null)
                 f.SetValue(shared, atgeirIcons);
@@ -649,7 +649,7 @@ namespace LongBo
                 RemoveNamed(items, made.Def.Id);
                 RemoveNamed(recipes, "Recipe_" + made.Def.Id);
             }
-            object scene = ZNet();
+            object scene = ZNetScene();
             IList prefabs = scene == null ? null : Get(scene, "m_prefabs") as IList;
             IDictionary named = scene == null ? null : Get(scene, "m_namedPrefabs") as IDictionary;
             foreach (Made made in MadeItems)
@@ -811,14 +811,14 @@ namespace LongBo
             else
                 Log.LogWarning("Player.SetCraftingStation was not found. The Shogun forges may not list the staffs.");
             Type stationType = AccessTools.TypeByName("CraftingStation");
-            // CraftingStation.Start is postfixed, despite the handler's name, so every station
-            // that starts is offered to AdoptStation.
+            // CraftingStation.Start is postfixed, so every station that starts is offered to
+            // AdoptStation.
             MethodInfo start = stationType == null ? null : stationType.GetMethod("Start", Flags);
             if (start != null)
-                harmony.Patch(start, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterCraftingStationAwake")) { priority = Priority.Last });
+                harmony.Patch(start, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterCraftingStationStart")) { priority = Priority.Last });
         }
 
-        public static void AfterCraftingStationAwake(Component __instance)
+        public static void AfterCraftingStationStart(Component __instance)
         {
             try
             {
@@ -1061,7 +1061,7 @@ namespace LongBo
             // same instances only complete recipes whose materials loaded since.
             if (!Playing()) return;
             object db = Db();
-            object scene = ZNet();
+            object scene = ZNetScene();
             if (db != BoundDb) ItemsReady = false;
             if (scene != BoundScene) WorldReady = false;
             if (ItemsReady && WorldReady) { FillRecipes(); return; }
@@ -1276,7 +1276,7 @@ namespace LongBo
             }
             object db = Db();
             if (db != null) AddAll(Get(db, "m_items") as IList);
-            object scene = ZNet();
+            object scene = ZNetScene();
             if (scene != null) AddAll(Get(scene, "m_prefabs") as IList);
             return seen;
         }
@@ -1308,7 +1308,7 @@ namespace LongBo
             object db = Db();
             IList items = db == null ? null : Get(db, "m_items") as IList;
             IList recipes = db == null ? null : Get(db, "m_recipes") as IList;
-            object scene = ZNet();
+            object scene = ZNetScene();
             IList prefabs = scene == null ? null : Get(scene, "m_prefabs") as IList;
             IDictionary named = scene == null ? null : Get(scene, "m_namedPrefabs") as IDictionary;
             foreach (Made made in MadeItems)
@@ -1681,7 +1681,7 @@ namespace LongBo
             // Novas go first; then each staff prefab is added to m_prefabs once by reference and
             // to m_namedPrefabs under its stable hash.
             RegisterNova();
-            object scene = ZNet();
+            object scene = ZNetScene();
             if (scene == null) return;
             IList prefabs = Get(scene, "m_prefabs") as IList;
             IDictionary named = Get(scene, "m_namedPrefabs") as IDictionary;
@@ -2509,7 +2509,7 @@ namespace LongBo
             return AccessTools.Property(t, "instance").GetValue(null, null);
         }
 
-        private static object ZNet()
+        private static object ZNetScene()
         {
             // The live ZNetScene, or null when the type or its instance is missing.
             Type t = AccessTools.TypeByName("ZNetScene");
@@ -2536,7 +2536,7 @@ namespace LongBo
                 hit = FindInList(Get(db, "m_items") as IList, name);
                 if ((object)hit != null) return hit;
             }
-            object scene = ZNet();
+            object scene = ZNetScene();
             if (scene != null)
             {
                 IDictionary named = Get(scene, "m_namedPrefabs") as IDictionary;
@@ -3492,7 +3492,7 @@ namespace LongBo
             // Only novas carrying a ZNetView are added, with the same clash rule as the staffs;
             // the others stay out of the spawn lists.
             Type netViewType = AccessTools.TypeByName("ZNetView");
-            object scene = ZNet();
+            object scene = ZNetScene();
             if (netViewType == null || scene == null) return;
             foreach (NovaFx fx in SlamNovas.Values)
             {
