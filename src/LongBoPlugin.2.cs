@@ -890,7 +890,7 @@ namespace LongBo
             // The multiplier is clamped to 0.05..10, so a zero or huge config value cannot wipe
             // out or explode damage. For example, 2 turns Iron's 40 blunt into 80 and its 4 per
             // quality into 8.
-            float m = Mathf_Clamp(DamageMultiplier.Value, 0.05f, 10f);
+            float m = Mathf.Clamp(DamageMultiplier.Value, 0.05f, 10f);
             float blunt = Cfg.Bind(def.Id, "Blunt", def.Blunt, "Quality 1 blunt.").Value * m;
             float bluntPer = Cfg.Bind(def.Id, "Blunt per quality", def.BluntPer, "Blunt added for each quality above 1.").Value * m;
             float pierce = Cfg.Bind(def.Id, "Pierce", def.Pierce, "Quality 1 pierce, added on top of blunt.").Value * m;
@@ -2063,13 +2063,6 @@ namespace LongBo
             FieldInfo f = target.GetType().GetField(field, Flags);
             if (f == null) return;
             f.SetValue(target, value);
-        }
-
-        static float Mathf_Clamp(float v, float a, float b)
-        {
-            if (v < a) return a;
-            if (v > b) return b;
-            return v;
         }
     }
 }

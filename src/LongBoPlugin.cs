@@ -1380,7 +1380,7 @@ namespace LongBo
             // The global multiplier is clamped to 0.05..10 and applied to every damage value read
             // below. Example: Silver's spirit 15 with a multiplier of 2 becomes 30, and its
             // per-quality 2 becomes 4.
-            float mult = MathfClamp(DamageMultiplier.Value, 0.05f, 10f);
+            float mult = Mathf.Clamp(DamageMultiplier.Value, 0.05f, 10f);
             float blunt = Cfg.Bind(def.Id, "Blunt", def.Blunt, "Quality 1 blunt.").Value * mult;
             float bluntPer = Cfg.Bind(def.Id, "Blunt per quality", def.BluntPer, "Blunt added for each quality above 1.").Value * mult;
             float pierce = Cfg.Bind(def.Id, "Pierce", def.Pierce, "Quality 1 pierce, added on top of blunt.").Value * mult;
@@ -1805,7 +1805,7 @@ namespace LongBo
                 // The burn multiplier goes into the static BeforeAddFireDamage reads, clamped to
                 // 0..10. With Burning on hit off, name is cleared and the item's status is left as
                 // it is.
-                InfernalBurnMult = MathfClamp(Cfg.Bind("BBL_BoInfernal",
+                InfernalBurnMult = Mathf.Clamp(Cfg.Bind("BBL_BoInfernal",
                     "Burn damage multiplier", 1.5f,
                     "Scales only the burn that ticks after an Infernal hit (thrust and slam). The hit itself is not changed. 1 is the base game. Enemies immune to fire still do not burn. Restart the game after changing.").Value, 0f, 10f);
                 if (Cfg.Bind("BBL_BoInfernal", "Burning on hit", true,
@@ -1817,7 +1817,7 @@ namespace LongBo
             {
                 name = "Frost";
                 // Seconds are clamped to 0..30; 0 clears name the same way and adds no chill.
-                float secs = MathfClamp(Cfg.Bind("BBL_BoRime", "Frost on hit seconds", 3f,
+                float secs = Mathf.Clamp(Cfg.Bind("BBL_BoRime", "Frost on hit seconds", 3f,
                     "Every hit (thrust and slam) slows the enemy with frost for this many seconds, strongest at first. Enemies that resist frost are not slowed, as in the base game. 0 turns it off. Restart the game after changing.").Value, 0f, 30f);
                 if (secs > 0) status = MakeRimeChill(secs);
                 else name = null;
@@ -2621,14 +2621,6 @@ namespace LongBo
             if (f != null) f.SetValue(target, value);
         }
 
-        private static float MathfClamp(float v, float a, float b)
-        {
-            // Plain clamp; a NaN passes through unchanged because both comparisons are false.
-            if (v < a) return a;
-            if (v > b) return b;
-            return v;
-        }
-
         // ---------- the new models ----------
 
         private static ConfigEntry<bool> UseNewModels;
@@ -3028,9 +3020,9 @@ namespace LongBo
             // Reads the pulse config into statics: the count is rounded from a float clamped to
             // 0..10, the interval clamped to 0.2..10 seconds, and the damage to 0..200.
             RimeItemName = Get(shared, "m_name") as string;
-            RimePulses = Mathf.RoundToInt(MathfClamp(Cfg.Bind(def.Id, "Frost pulses", 2f,
+            RimePulses = Mathf.RoundToInt(Mathf.Clamp(Cfg.Bind(def.Id, "Frost pulses", 2f,
                 "After the slam's impact, the ice burst pulses this many more times. Each pulse deals Frost pulse damage and re-applies the frost slow to enemies inside the ring. 0 turns the pulses off. Restart the game after changing.").Value, 0f, 10f));
-            RimePulseInterval = MathfClamp(Cfg.Bind(def.Id, "Frost pulse interval", 1.46f,
+            RimePulseInterval = Mathf.Clamp(Cfg.Bind(def.Id, "Frost pulse interval", 1.46f,
                 "Seconds between frost pulses. 1.46 matches the ice burst's own rings. Restart the game after changing.").Value, 0.2f, 10f);
             ConfigEntry<float> damage = Cfg.Bind(def.Id, "Frost pulse damage", 7.5f,
                 "Frost damage dealt by each later pulse, before the enemy's resistances. Also scaled by [General] Damage multiplier. 0 means chill only. Restart the game after changing.");
@@ -3041,7 +3033,7 @@ namespace LongBo
                 damage.Value = 7.5f;
                 Log.LogInfo(def.Name + ": Frost pulse damage moved from the old default 5 to 7.5.");
             }
-            RimePulseDamage = MathfClamp(damage.Value, 0f, 200f);
+            RimePulseDamage = Mathf.Clamp(damage.Value, 0f, 200f);
             RimePulseRadius = ringRadius;
             NovaFx fx;
             // The nova prefab comes from SlamNovas by name; with the nova off or missing it stays
@@ -3117,7 +3109,7 @@ namespace LongBo
                 Vector3 center = origin.position + Vector3.up * height + wearer.forward * range + wearer.right * aoffset;
                 // Pulse damage gets the same clamped global multiplier as the staffs' stats.
                 // Example: 7.5 × 1 = 7.5 frost per pulse.
-                float dmg = RimePulseDamage * MathfClamp(DamageMultiplier.Value, 0.05f, 10f);
+                float dmg = RimePulseDamage * Mathf.Clamp(DamageMultiplier.Value, 0.05f, 10f);
                 PluginInstance.StartCoroutine(RimePulseRoutine(who, center, RimePulseRadius, RimePulses, RimePulseInterval, hash, dmg));
             }
             catch (Exception e) { Log.LogWarning(PulseTag + "skipped: " + e); }
@@ -3540,9 +3532,9 @@ namespace LongBo
                 "The secondary attack is a sledge-style ground slam instead of the atgeir spin. Off keeps the spin. Restart the game after changing.").Value;
             // Clamps: radius 0.5..10 m, stamina 0..200, damage 0..10, knockback 0..20, nova size
             // 0.1..5, stagger 0..20.
-            float radius = MathfClamp(Cfg.Bind(def.Id, "Slam radius", spec.Radius, "Radius of the slam, in metres.").Value, 0.5f, 10f);
-            float stamina = MathfClamp(Cfg.Bind(def.Id, "Slam stamina", spec.Stamina, "Stamina cost of the slam.").Value, 0f, 200f);
-            float damage = MathfClamp(Cfg.Bind(def.Id, "Slam damage multiplier", spec.Damage,
+            float radius = Mathf.Clamp(Cfg.Bind(def.Id, "Slam radius", spec.Radius, "Radius of the slam, in metres.").Value, 0.5f, 10f);
+            float stamina = Mathf.Clamp(Cfg.Bind(def.Id, "Slam stamina", spec.Stamina, "Stamina cost of the slam.").Value, 0f, 200f);
+            float damage = Mathf.Clamp(Cfg.Bind(def.Id, "Slam damage multiplier", spec.Damage,
                 "Slam damage as a share of the staff's normal hit (blunt, pierce and " + spec.Element + ").").Value, 0f, 10f);
             // The description shows the resulting knockback. Example: Storm's 75 × 4.41 ≈ 331.
             ConfigEntry<float> forceEntry = Cfg.Bind(def.Id, "Slam knockback multiplier", spec.Force,
@@ -3554,12 +3546,12 @@ namespace LongBo
                 forceEntry.Value = spec.Force;
                 Log.LogInfo(def.Name + ": Slam knockback multiplier moved from the old default 1.47 to " + spec.Force + ".");
             }
-            float force = MathfClamp(forceEntry.Value, 0f, 20f);
+            float force = Mathf.Clamp(forceEntry.Value, 0f, 20f);
             bool nova = Cfg.Bind(def.Id, "Slam nova effect", true,
                 "A burst of " + spec.Element + " on the slam's impact, sized to Slam radius. Visual and sound only (on Rime Bō it also carries the frost pulses). Restart the game after changing.").Value;
-            float novaSize = MathfClamp(Cfg.Bind(def.Id, "Slam nova size", 1f,
+            float novaSize = Mathf.Clamp(Cfg.Bind(def.Id, "Slam nova size", 1f,
                 "Extra size factor for the " + spec.Element + " burst, on top of Slam radius. Restart the game after changing.").Value, 0.1f, 5f);
-            float stagger = MathfClamp(Cfg.Bind(def.Id, "Slam stagger multiplier", spec.Stagger, "Stagger multiplier for the slam.").Value, 0f, 20f);
+            float stagger = Mathf.Clamp(Cfg.Bind(def.Id, "Slam stagger multiplier", spec.Stagger, "Stagger multiplier for the slam.").Value, 0f, 20f);
             if (!enabled) return;
 
             object donorAttack = null;

@@ -166,6 +166,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Clamp01(float v) { return v < 0f ? 0f : v > 1f ? 1f : v; }
+        public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
         public static float Min(float a, float b) { return a < b ? a : b; }
         public static float Max(float a, float b) { return a > b ? a : b; }
         public static float Abs(float v) { return Math.Abs(v); }
