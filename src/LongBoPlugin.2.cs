@@ -97,7 +97,7 @@ namespace LongBo
             // themselves by default.
             MethodInfo itemAwake = itemType == null ? null : AccessTools.Method(itemType, "Awake", null, null);
             if (itemAwake != null)
-                harmony.Patch(itemAwake, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterItemDropAwake")) { priority = 0 });
+                harmony.Patch(itemAwake, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterItemDropAwake")) { priority = Priority.Last });
         }
         static void PatchObjectList(Harmony harmony)
         {
@@ -110,9 +110,9 @@ namespace LongBo
             {
                 MethodInfo method = FindMethod(odb, names[n]);
                 if (method == null) { continue; }
-                // Priority 800 makes the cleanup prefix run before most other prefixes. Priority 0
-                // makes the postfix run after most others, so it sees the final list.
-                harmony.Patch(method, prefix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "BeforeItemList")) { priority = 800 }, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterItemList")) { priority = 0 });
+                // Priority.First makes the cleanup prefix run before most other prefixes.
+                // Priority.Last makes the postfix run after most others, so it sees the final list.
+                harmony.Patch(method, prefix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "BeforeItemList")) { priority = Priority.First }, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterItemList")) { priority = Priority.Last });
             }
         }
         static void PatchShutdown(Harmony harmony)
@@ -123,7 +123,7 @@ namespace LongBo
             // on teardown.
             if (shutdown == null) shutdown = FindMethod(znet, "OnDestroy");
             if (shutdown == null) Log.LogError("Could not patch ZNet.Shutdown");
-            else harmony.Patch(shutdown, prefix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "BeforeShutdown")) { priority = 800 });
+            else harmony.Patch(shutdown, prefix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "BeforeShutdown")) { priority = Priority.First });
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace LongBo
         static MethodInfo FindMethod(Type type, string name)
         {
             if (type == null) return null;
-            MethodInfo[] methods = type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            MethodInfo[] methods = type.GetMethods(Flags);
             for (int i = 0; i < methods.Length; i++)
                 if (methods[i].Name == name) return methods[i];
             return null;
@@ -303,20 +303,20 @@ namespace LongBo
                 {
                     MethodInfo method = AccessTools.Method(inv, names[n]);
                     if (method == null) { continue; }
-                    harmony.Patch(method, prefix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "BeforeRecipeList")) { priority = 800 });
+                    harmony.Patch(method, prefix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "BeforeRecipeList")) { priority = Priority.First });
                     break;
                 }
             }
             Type player = AccessTools.TypeByName("Player");
             MethodInfo setStation = player == null ? null : AccessTools.Method(player, "SetCraftingStation");
             if (setStation != null)
-                harmony.Patch(setStation, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterSetStation")) { priority = 0 });
+                harmony.Patch(setStation, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterSetStation")) { priority = Priority.Last });
             else
                 Log.LogWarning("Player.SetCraftingStation was not found. The Shogun forges may not list the staffs.");
             Type station = AccessTools.TypeByName("CraftingStation");
-            MethodInfo stationStart = station == null ? null : station.GetMethod("Start", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            MethodInfo stationStart = station == null ? null : station.GetMethod("Start", Flags);
             if (stationStart != null)
-                harmony.Patch(stationStart, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterCraftingStationStart")) { priority = 0 });
+                harmony.Patch(stationStart, postfix: new HarmonyMethod(AccessTools.Method(typeof(LongBoPlugin), "AfterCraftingStationStart")) { priority = Priority.Last });
         }
 
         /// <summary>
@@ -523,8 +523,7 @@ namespace LongBo
                 return;
             }
             MethodInfo post = AccessTools.Method(typeof(LongBoPlugin), postfix);
-            HarmonyMethod second = new HarmonyMethod(post) { priority = 0 };
-            harmony.Patch(awake, postfix: second);
+            harmony.Patch(awake, postfix: new HarmonyMethod(post) { priority = Priority.Last });
         }
 
         static void PatchVnei(Harmony harmony)
@@ -533,7 +532,7 @@ namespace LongBo
             MethodInfo index = vnei == null ? null : AccessTools.Method(vnei, "IndexAll");
             if (index == null) return;
             MethodInfo prefix = AccessTools.Method(typeof(LongBoPlugin), "BeforeVneiIndex");
-            harmony.Patch(index, prefix: new HarmonyMethod(prefix) { priority = 800 });
+            harmony.Patch(index, prefix: new HarmonyMethod(prefix) { priority = Priority.First });
         }
 
         public static void BeforeVneiIndex()
@@ -612,7 +611,7 @@ namespace LongBo
             object inst = prop == null ? null : prop.GetValue(null, null);
             if (inst == null || znet == null) return false;
             if (Get(inst, "m_world") != null) return true;
-            MethodInfo get = znet.GetMethod("GetWorldName", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            MethodInfo get = znet.GetMethod("GetWorldName", Flags);
             if (get != null && get.GetParameters().Length == 0)
             {
                 string world = get.Invoke(inst, null) as string;

@@ -523,7 +523,7 @@ namespace LongBo
             // a one-element array, provided the field is a Sprite array; otherwise the atgeir's
             // array is put in, and only when that is missing as well is an empty array written in
             // place of a null field.
-            FieldInfo f = shared.GetType().GetField("m_icons", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo f = shared.GetType().GetField("m_icons", Flags);
             if (f == null) return;
             Sprite own = LoadIcon(def.Id);
             if (own != null && f.FieldType == typeof(Sprite[])) { f.SetValue(shared, new[] { own }); return; }
@@ -2089,7 +2089,7 @@ namespace LongBo
             staff.localRotation = Quaternion.FromToRotation(Vector3.forward, fit.Axis);
             // The frame is 2 × FrameHalf = 0.5212 long, so this uniform scale stretches it to the
             // shaft. Example: a 3.774 shaft gives about 7.24.
-            float scale = fit.Length / 0.5212f;
+            float scale = fit.Length / (2f * FrameHalf);
             staff.localScale = new Vector3(scale, scale, scale);
             // EndCap reads this to pick and seed the wear texture for the staff being dressed.
             WearFor = def.Id;
