@@ -373,8 +373,8 @@ namespace LongBo
             // fire often.
             if (ClaimedStationRef == (object)comp) return;
             string prefabName = StationPrefabName(comp.gameObject);
-            if ((object)prefabName == null) prefabName = MatchLearned(station);
-            if ((object)prefabName == null)
+            if (prefabName == null) prefabName = MatchLearned(station);
+            if (prefabName == null)
             {
                 NoteStation(comp, false);
                 return;
@@ -467,7 +467,7 @@ namespace LongBo
             if (collection == null || string.IsNullOrEmpty(value)) return;
             Type type = collection.GetType();
             MethodInfo has = type.GetMethod("Contains");
-            if (has != null && has.Invoke(collection, new object[] { value }) is bool && (bool)has.Invoke(collection, new object[] { value })) return;
+            if (has != null && has.Invoke(collection, new object[] { value }) is bool known && known) return;
             MethodInfo add = type.GetMethod("Add");
             if (add != null) add.Invoke(collection, new object[] { value });
         }
@@ -957,7 +957,7 @@ namespace LongBo
             Prefabs[def.Id] = clone;
             Type recipeType = AccessTools.TypeByName("Recipe");
             var recipe = ScriptableObject.CreateInstance(recipeType);
-            ((UnityEngine.Object)recipe).name = "Recipe_" + def.Id;
+            recipe.name = "Recipe_" + def.Id;
             Set(recipe, "m_item", drop);
             Set(recipe, "m_amount", 1);
             Set(recipe, "m_enabled", true);
@@ -1182,8 +1182,8 @@ namespace LongBo
                 PrefabRoot.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(PrefabRoot);
             }
-            GameObject clone = (GameObject)UnityEngine.Object.Instantiate(source, PrefabRoot.transform);
-            ((UnityEngine.Object)clone).name = name;
+            GameObject clone = UnityEngine.Object.Instantiate(source, PrefabRoot.transform);
+            clone.name = name;
             return clone;
         }
 
@@ -1276,7 +1276,7 @@ namespace LongBo
                 {
                     Type type = types[i];
                     if (type == null || type.Name != name) { continue; }
-                    if ((object)ns != null && type.Namespace != ns) { continue; }
+                    if (ns != null && type.Namespace != ns) { continue; }
                     return type;
                 }
             }
@@ -1324,7 +1324,7 @@ namespace LongBo
         static void ApplyHitStatus(object shared, string extra)
         {
             string status = StatusName(extra);
-            if (shared == null || (object)status == null) return;
+            if (shared == null || status == null) return;
             object effect = FindStatus(status);
             if (effect == null)
             {
@@ -1373,17 +1373,16 @@ namespace LongBo
                 if (info == null) return;
                 damages = Activator.CreateInstance(info.FieldType);
             }
-            object box = damages;
-            foreach (FieldInfo f in box.GetType().GetFields(Flags))
+            foreach (FieldInfo f in damages.GetType().GetFields(Flags))
             {
                 if (f.FieldType != typeof(float)) continue;
                 float value = 0f;
                 if (f.Name == "m_blunt") value = blunt;
                 else if (f.Name == "m_pierce") value = pierce;
                 else if (extraField != null && f.Name == extraField) value = extra;
-                f.SetValue(box, value);
+                f.SetValue(damages, value);
             }
-            Set(shared, field, box);
+            Set(shared, field, damages);
         }
 
         static void SetStamina(object attack, float stamina)
@@ -1400,7 +1399,7 @@ namespace LongBo
             foreach (Renderer r in renderers)
             {
                 if ((object)r == null) continue;
-                if (!((object)r is MeshRenderer) && !((object)r is SkinnedMeshRenderer)) continue;
+                if (!(r is MeshRenderer) && !(r is SkinnedMeshRenderer)) continue;
                 Material[] mats = r.materials;
                 if (mats == null) continue;
                 foreach (Material m in mats)
@@ -1541,13 +1540,13 @@ namespace LongBo
 
         static void GlowCord(Transform staff, Color glow)
         {
-            MeshRenderer mesh = ((Component)staff).GetComponent<MeshRenderer>();
+            MeshRenderer mesh = staff.GetComponent<MeshRenderer>();
             if ((object)mesh == null || mesh.materials == null) return;
             Material[] mats = mesh.materials;
             for (int i = 0; i < mats.Length; i++)
             {
                 if ((object)mats[i] == null) continue;
-                string mn = (object)mats[i].name == null ? "" : mats[i].name.ToLowerInvariant();
+                string mn = mats[i].name == null ? "" : mats[i].name.ToLowerInvariant();
                 // A material is treated as the cord when named handle or wrap, or when it is any
                 // non-wood material after the first.
                 bool cord = mn.Contains("handle") || mn.Contains("wrap") || (i > 0 && !mn.Contains("wood"));
@@ -1560,13 +1559,13 @@ namespace LongBo
 
         static void TintStaff(Transform staff, Color wood, Color wrap)
         {
-            MeshRenderer mesh = ((Component)staff).GetComponent<MeshRenderer>();
+            MeshRenderer mesh = staff.GetComponent<MeshRenderer>();
             if ((object)mesh == null || mesh.materials == null) return;
             Material[] mats = mesh.materials;
             for (int i = 0; i < mats.Length; i++)
             {
                 if ((object)mats[i] == null || !mats[i].HasProperty("_Color")) continue;
-                string mn = (object)mats[i].name == null ? "" : mats[i].name.ToLowerInvariant();
+                string mn = mats[i].name == null ? "" : mats[i].name.ToLowerInvariant();
                 bool cord = mn.Contains("handle") || mn.Contains("wrap") || (i > 0 && !mn.Contains("wood"));
                 Color c = cord ? wrap : wood;
                 mats[i].SetColor("_Color", c);
@@ -1589,7 +1588,7 @@ namespace LongBo
             SetRotX(built.transform, 90f);
             MeshRenderer mesh = built.GetComponent<MeshRenderer>();
             if ((object)mesh == null) return built;
-            MeshRenderer wood = ((Component)parent).GetComponent<MeshRenderer>();
+            MeshRenderer wood = parent.GetComponent<MeshRenderer>();
             // The first staff material is copied, so bands use the same shader as the staff.
             Material donor = (object)wood != null && wood.materials != null && wood.materials.Length > 0 ? wood.materials[0] : null;
             Material mat = CopyMaterial(donor);
@@ -1605,7 +1604,7 @@ namespace LongBo
                 mat.EnableKeyword("_EMISSION");
                 if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", glow);
             }
-            var prop = ((object)mesh).GetType().GetProperty("sharedMaterial");
+            var prop = mesh.GetType().GetProperty("sharedMaterial");
             if (prop != null && prop.CanWrite) prop.SetValue(mesh, mat, null);
             return built;
         }
@@ -1782,7 +1781,7 @@ namespace LongBo
         {
             PropertyInfo p = target.GetType().GetProperty(prop);
             Type e = QuietType(enumName, "UnityEngine");
-            if ((object)p == null || e == null || !p.CanWrite) return;
+            if (p == null || e == null || !p.CanWrite) return;
             p.SetValue(target, Enum.Parse(e, value), null);
         }
 
@@ -1799,7 +1798,7 @@ namespace LongBo
             object cylinder = Enum.Parse(primType, "Cylinder");
             GameObject built = make.Invoke(null, new object[] { cylinder }) as GameObject;
             if ((object)built == null) return null;
-            ((UnityEngine.Object)built).name = name;
+            built.name = name;
             Type collider = QuietType("Collider", "UnityEngine");
             Component col = collider == null ? null : built.GetComponent(collider);
             if ((object)col != null) DestroyNow(col);
@@ -1854,10 +1853,10 @@ namespace LongBo
             object quat = Activator.CreateInstance(p.PropertyType);
             Type type = p.PropertyType;
             float half = degrees * 0.5f * (float)Math.PI / 180f;
-            type.GetField("x").SetValue(quat, (float)Math.Sin((double)half));
+            type.GetField("x").SetValue(quat, (float)Math.Sin(half));
             type.GetField("y").SetValue(quat, 0f);
             type.GetField("z").SetValue(quat, 0f);
-            type.GetField("w").SetValue(quat, (float)Math.Cos((double)half));
+            type.GetField("w").SetValue(quat, (float)Math.Cos(half));
             p.SetValue(transform, quat, null);
         }
 
@@ -1893,10 +1892,10 @@ namespace LongBo
                 string kind = r.GetType().Name;
                 if (kind == "ParticleSystemRenderer" || kind == "TrailRenderer")
                 {
-                    ((Component)r).gameObject.SetActive(false);
+                    r.gameObject.SetActive(false);
                     continue;
                 }
-                WakeChain(go, ((Component)r).gameObject);
+                WakeChain(go, r.gameObject);
                 var enabled = r.GetType().GetProperty("enabled");
                 if (enabled != null && enabled.CanWrite) enabled.SetValue(r, true, null);
                 if (kind == "SkinnedMeshRenderer")

@@ -825,7 +825,7 @@ namespace LongBo
                 // activeInHierarchy is read through reflection; when it cannot be read the station
                 // is adopted anyway, and only a station known to be inactive is skipped.
                 if ((object)__instance == null || (object)__instance.gameObject == null) return;
-                PropertyInfo active = ((object)__instance.gameObject).GetType().GetProperty("activeInHierarchy");
+                PropertyInfo active = __instance.gameObject.GetType().GetProperty("activeInHierarchy");
                 object value = active == null ? null : active.GetValue(__instance.gameObject, null);
                 if (!(value is bool on) || on) AdoptStation(__instance);
             }
@@ -998,7 +998,7 @@ namespace LongBo
             {
                 if ((object)t == null) break;
                 names.Add(t.name);
-                PropertyInfo parent = ((object)t).GetType().GetProperty("parent");
+                PropertyInfo parent = t.GetType().GetProperty("parent");
                 t = parent == null ? null : parent.GetValue(t, null) as Transform;
             }
             return string.Join(" / ", names.ToArray());
@@ -1016,7 +1016,7 @@ namespace LongBo
                 int cut = name.IndexOf('(');
                 if (cut >= 0) name = name.Substring(0, cut);
                 if (name == "Forgeshogun_stone" || name == "Forgeshogun_black") return name;
-                PropertyInfo parent = ((object)t).GetType().GetProperty("parent");
+                PropertyInfo parent = t.GetType().GetProperty("parent");
                 t = parent == null ? null : parent.GetValue(t, null) as Transform;
             }
             return null;
@@ -3090,19 +3090,17 @@ namespace LongBo
                 // Only the local player's own attacks start pulses, so each client runs pulses
                 // only for its own player.
                 if (who == null || !IsLocalPlayer(who)) return;
-                object hashObj = RimeChill;
-                MethodInfo nameHashM = hashObj == null ? null : AccessTools.Method(hashObj.GetType(), "NameHash");
+                MethodInfo nameHashM = RimeChill == null ? null : AccessTools.Method(RimeChill.GetType(), "NameHash");
                 // The chill's NameHash goes on every pulse hit; 0 means no chill is carried and
                 // only the trace notes it.
-                int hash = nameHashM == null ? 0 : (int) nameHashM.Invoke(hashObj, null);
+                int hash = nameHashM == null ? 0 : (int) nameHashM.Invoke(RimeChill, null);
                 if (hash == 0) PulseTrace(PulseTag + "chill hash unresolved.");
                 // The attack's centre, from the same fields the attack itself uses.
                 Transform wearer = who.transform;
-                object att = __instance;
-                Transform origin = (AccessTools.Method(att.GetType(), "GetAttackOrigin")?.Invoke(att, null) as Transform) ?? wearer;
-                float height = Get(att, "m_attackHeight") is float _h ? _h : 0f;
-                float range = Get(att, "m_attackRange") is float _r ? _r : 0f;
-                float aoffset = Get(att, "m_attackOffset") is float _o ? _o : 0f;
+                Transform origin = (AccessTools.Method(__instance.GetType(), "GetAttackOrigin")?.Invoke(__instance, null) as Transform) ?? wearer;
+                float height = Get(__instance, "m_attackHeight") is float _h ? _h : 0f;
+                float range = Get(__instance, "m_attackRange") is float _r ? _r : 0f;
+                float aoffset = Get(__instance, "m_attackOffset") is float _o ? _o : 0f;
                 // Centre = attack origin, plus height upward, range forward and offset to the
                 // right of the attacker. Example: with the slam's height 0.6 and range 2, it lies
                 // 0.6 m above the origin and 2 m ahead.
