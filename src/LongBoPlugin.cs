@@ -1849,8 +1849,8 @@ namespace LongBo
                 marker.hideFlags = HideFlags.HideAndDontSave;
                 UnityEngine.Object.DontDestroyOnLoad(marker);
                 InfernalMarker = marker;
-                MethodInfo nhm = AccessTools.Method(seType, "NameHash");
-                InfernalMarkerHash = nhm == null ? 0 : (int) nhm.Invoke(marker, null);
+                MethodInfo nameHashM = AccessTools.Method(seType, "NameHash");
+                InfernalMarkerHash = nameHashM == null ? 0 : (int) nameHashM.Invoke(marker, null);
             }
             // Display name and tooltip are copied from the game's Burning on every call, so they
             // fill in once Burning is loaded.
